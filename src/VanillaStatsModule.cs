@@ -53,7 +53,7 @@ namespace Celeste.Mod.VanillaStats
         public VanillaStatsModule()
         {
             Instance = this;
-            Logger.SetLogLevel("VanillaStatsModule", LogLevel.Info);
+            Logger.SetLogLevel("VanillaStatsMod", LogLevel.Info);
         }
 
         public override void Load()
@@ -202,8 +202,8 @@ namespace Celeste.Mod.VanillaStats
 
                 // Map data is needed only to identify goldens. Areas without it still count toward
                 // hearts, cassettes and berries.
-                var areaData = AreaData.Get(area.ID_Safe);
-                if (areaData is null) continue;
+                var mapAreaData = AreaData.Get(area.ID_Safe);
+                if (mapAreaData is null) continue;
                 
                 
                 for (int i = 0; i < area.Modes.Length; i++)
@@ -211,7 +211,7 @@ namespace Celeste.Mod.VanillaStats
                     var modeStats = area.Modes[i];
                     if (modeStats is null) continue;
 
-                    var mapMode = areaData.Mode.ElementAtOrDefault(i);
+                    var mapMode = mapAreaData.Mode.ElementAtOrDefault(i);
                     if (mapMode?.MapData is null) continue;
 
                     
