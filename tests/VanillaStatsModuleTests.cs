@@ -39,8 +39,8 @@ public class VanillaStatsModuleTests : IDisposable
 
     public void Dispose()
     {
-        clients.ForEach(client => client.Dispose());
         module.Unload();
+        clients.ForEach(client => client.Dispose());
     }
 
     [Fact]
@@ -117,7 +117,7 @@ public class VanillaStatsModuleTests : IDisposable
     [Fact]
     public async Task HeartRaisesTotalHeartsAndItsSideCount()
     {
-        Side(10).HeartGem = true;
+        Side(10, AreaMode.CSide).HeartGem = true;
         var (client, _) = await Connect();
         Play(1, AreaMode.BSide);
 
@@ -125,9 +125,9 @@ public class VanillaStatsModuleTests : IDisposable
 
         var sent = await Receive(client);
         Assert.Equal(2, (int)sent["TotalHearts"]!);
-        Assert.Equal(1, (int)sent["AHearts"]!);
+        Assert.Equal(0, (int)sent["AHearts"]!);
         Assert.Equal(1, (int)sent["BHearts"]!);
-        Assert.Equal(0, (int)sent["CHearts"]!);
+        Assert.Equal(1, (int)sent["CHearts"]!);
     }
 
     [Fact]
