@@ -24,6 +24,10 @@ namespace Celeste.Mod.VanillaStats
         /// </summary>
         private static readonly List<WebSocket> _clients = new();
         private static readonly object _lock = new();
+        /// <summary>
+        /// One broadcast sends at a time, because a WebSocket allows only one send in flight.
+        /// </summary>
+        private static readonly SemaphoreSlim _sendLock = new(1, 1);
         private static bool _running = false;
 
         public static void Start(int port = 4526)
@@ -115,7 +119,7 @@ namespace Celeste.Mod.VanillaStats
             }
         }
 
-        public static void BroadcastStats(CurrentMapStats stats)
+        public static async void BroadcastStats(CurrentMapStats stats)
         {
             string json = JsonSerializer.Serialize(stats);
             byte[] data = Encoding.UTF8.GetBytes(json);
@@ -128,18 +132,20 @@ namespace Celeste.Mod.VanillaStats
                 clientsCopy = _clients.ToList();
             }
 
+            await _sendLock.WaitAsync();
             foreach (var client in clientsCopy)
             {
                 try
                 {
                     if (client.State == WebSocketState.Open)
-                        client.SendAsync(segment, WebSocketMessageType.Text, true, CancellationToken.None);
+                        await client.SendAsync(segment, WebSocketMessageType.Text, true, CancellationToken.None);
                 }
                 catch (Exception ex)
                 {
                     Logger.Log(LogLevel.Warn, "VanillaStatsMod", $"Error on client broadcast: {ex.Message}");
                 }
             }
+            _sendLock.Release();
         }
 
         public static void Stop()

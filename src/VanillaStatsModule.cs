@@ -88,6 +88,9 @@ namespace Celeste.Mod.VanillaStats
             StatsServer.Stop();
         }
 
+        // Synchronized with UpdateCurrentMapStats, so a client thread never serializes a half-updated
+        // snapshot.
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static void BroadcastStats()
         {
             StatsServer.BroadcastStats(stats);
@@ -163,6 +166,7 @@ namespace Celeste.Mod.VanillaStats
         /// event can't double-count. Each call scans every map's entities, so it costs more as more
         /// areas are saved.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static void UpdateCurrentMapStats(Session session)
         {
             if (Celeste.SaveData.Instance is not { } saveData) return;
