@@ -141,8 +141,8 @@ namespace Celeste.Mod.VanillaStats
             // The original result is always returned, so the game's death handling is unchanged
             // even when no broadcast happens.
             if (Engine.Scene is not Level level || level.Session is not { } session) return result;
-            if (Celeste.SaveData.Instance is not { } saveData) return result;
-            if (AreaData.Get(session.Area.SID) is not { } area) return result;
+            if (Celeste.SaveData.Instance is null) return result;
+            if (AreaData.Get(session.Area.SID) is null) return result;
 
             UpdateCurrentMapStats(session);
 
@@ -169,7 +169,7 @@ namespace Celeste.Mod.VanillaStats
         [MethodImpl(MethodImplOptions.Synchronized)]
         public static void UpdateCurrentMapStats(Session session)
         {
-            if (Celeste.SaveData.Instance is not { } saveData) return;
+            if (Celeste.SaveData.Instance is null) return;
 
             int totalStrawberries = 0;
             int totalGoldenStrawberry = 0;
@@ -282,7 +282,7 @@ namespace Celeste.Mod.VanillaStats
         /// </summary>
         public static bool GetFarewellCompleted()
         {
-            if (Celeste.SaveData.Instance is not { } saveData) return false;
+            if (Celeste.SaveData.Instance is null) return false;
 
             var farewellArea = Celeste.SaveData.Instance.Areas_Safe
                 .FirstOrDefault(a => { return a.ID_Safe == 10; });
@@ -292,7 +292,7 @@ namespace Celeste.Mod.VanillaStats
 
         public static bool GetMoonBerryCollected()
         {
-            if (Celeste.SaveData.Instance is not { } saveData) return false;
+            if (Celeste.SaveData.Instance is null) return false;
 
             // Returns false if the area 10 A-side map data isn't loaded. The berry is then the
             // strawberry entity flagged "moon".
@@ -316,7 +316,7 @@ namespace Celeste.Mod.VanillaStats
 
         public static bool GetWingedGoldBerryCollected()
         {
-            if (Celeste.SaveData.Instance is not { } saveData) return false;
+            if (Celeste.SaveData.Instance is null) return false;
 
             // The winged golden is taken as the first memorialTextController entity in the area 1
             // A-side map.
